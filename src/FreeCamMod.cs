@@ -9,6 +9,8 @@ using UnityEngine.InputSystem;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 
+[assembly: MelonInfo(typeof(GBFreeCam.FreeCamMod), "FreecamMod", "1.0.0", "FreecamMod developers")]
+
 namespace GBFreeCam
 {
     public class FreeCamMod : MelonMod
