@@ -401,8 +401,9 @@ namespace GBFreeCam
 
             Vector3 euler = mainT.eulerAngles;
             // Seeding pitch and yaw from the main camera keeps the first mouse move from snapping
-            // the view.
-            pitch = euler.x;
+            // the view. Euler angles come in [0, 360), so pitch is brought into [-180, 180) first:
+            // a camera looking 10 degrees up gives -10, not 350.
+            pitch = Mathf.DeltaAngle(0f, euler.x);
             yaw = euler.y;
 
             freeCam.enabled = true;
@@ -569,7 +570,7 @@ namespace GBFreeCam
                 freeCam.transform.rotation = mainT.rotation;
 
                 Vector3 euler = mainT.eulerAngles;
-                pitch = euler.x;
+                pitch = Mathf.DeltaAngle(0f, euler.x);
                 yaw = euler.y;
             }
 

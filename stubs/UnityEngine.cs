@@ -246,6 +246,14 @@ namespace UnityEngine
 
         public static bool Approximately(float a, float b) =>
             MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8f);
+
+        // The shortest difference from current to target, in [-180, 180).
+        public static float DeltaAngle(float current, float target)
+        {
+            float delta = (target - current) % 360f;
+            delta = delta < 0f ? delta + 360f : delta;
+            return delta >= 180f ? delta - 360f : delta;
+        }
     }
 
     public static class Time
