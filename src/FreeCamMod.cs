@@ -359,7 +359,8 @@ namespace GBFreeCam
             }
             else
             {
-                freeCam.fieldOfView = Mathf.Clamp(freeCam.fieldOfView + amount, MinFov, MaxFov);
+                // A smaller field of view means zooming in too.
+                freeCam.fieldOfView = Mathf.Clamp(freeCam.fieldOfView - amount, MinFov, MaxFov);
             }
         }
 
