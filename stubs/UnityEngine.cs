@@ -47,7 +47,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
 
         // The handle of the scene that holds this object; 0 once it is kept across loads.
-        internal int scene = SceneManager.GetActiveScene().handle;
+        internal int scene = SceneManager.ActiveHandle;
 
         public GameObject(string name)
         {
@@ -232,12 +232,7 @@ namespace UnityEngine
             return new Quaternion(v.x, v.y, v.z, MathF.Cos(half));
         }
 
-        private static float Degrees(float radians)
-        {
-            float degrees = radians / Deg2Rad % 360f;
-            degrees = degrees < 0f ? degrees + 360f : degrees;
-            return degrees < 360f ? degrees : 0f;
-        }
+        private static float Degrees(float radians) => Mathf.Repeat(radians / Deg2Rad, 360f);
     }
 
     public static class Mathf
@@ -247,11 +242,18 @@ namespace UnityEngine
         public static bool Approximately(float a, float b) =>
             MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8f);
 
+        // The value wrapped into [0, length).
+        public static float Repeat(float value, float length)
+        {
+            float wrapped = value % length;
+            wrapped = wrapped < 0f ? wrapped + length : wrapped;
+            return wrapped < length ? wrapped : 0f;
+        }
+
         // The shortest difference from current to target, in [-180, 180).
         public static float DeltaAngle(float current, float target)
         {
-            float delta = (target - current) % 360f;
-            delta = delta < 0f ? delta + 360f : delta;
+            float delta = Repeat(target - current, 360f);
             return delta >= 180f ? delta - 360f : delta;
         }
     }
