@@ -389,12 +389,13 @@ namespace GBFreeCam
             freeCam.CopyFrom(main);
 
             // Copy (or create) the URP additional camera data and always keep post processing on.
-            if (!camObject.TryGetComponent(out UniversalAdditionalCameraData gameplayData))
+            UniversalAdditionalCameraData freeData = camObject.AddComponent<UniversalAdditionalCameraData>();
+            if (main.TryGetComponent(out UniversalAdditionalCameraData gameplayData))
             {
-                gameplayData = camObject.AddComponent<UniversalAdditionalCameraData>();
+                JsonUtility.FromJsonOverwrite(JsonUtility.ToJson(gameplayData), freeData);
             }
 
-            gameplayData.renderPostProcessing = true;
+            freeData.renderPostProcessing = true;
 
             Transform mainT = main.transform;
             freeCam.transform.position = mainT.position;

@@ -1,8 +1,11 @@
 // Stand-in for the Unity engine's core: objects, components, the camera, transforms and their
-// math, time and the cursor. Only what the mod and its host's part use; nothing is rendered.
+// math, time, the cursor and JSON copies of settings. Only what the mod and its host's part use;
+// nothing is rendered.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Text.Json;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine.SceneManagement;
 
@@ -83,6 +86,8 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
 
         public Transform transform => gameObject.transform;
+
+        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
     }
 
     public class Behaviour : Component
@@ -278,5 +283,29 @@ namespace UnityEngine
         public static CursorLockMode lockState { get; set; }
 
         public static bool visible { get; set; } = true;
+    }
+
+    // Unity writes a component's serialized fields; here they are the public settable properties
+    // that its own class declares.
+    public static class JsonUtility
+    {
+        public static string ToJson(object obj) =>
+            JsonSerializer.Serialize(Settings(obj).ToDictionary(p => p.Name, p => p.GetValue(obj)));
+
+        public static void FromJsonOverwrite(string json, object objectToOverwrite)
+        {
+            using JsonDocument document = JsonDocument.Parse(json);
+            foreach (PropertyInfo property in Settings(objectToOverwrite))
+            {
+                if (document.RootElement.TryGetProperty(property.Name, out JsonElement value))
+                {
+                    property.SetValue(objectToOverwrite, value.Deserialize(property.PropertyType));
+                }
+            }
+        }
+
+        private static IEnumerable<PropertyInfo> Settings(object obj) =>
+            obj.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                .Where(p => p.CanWrite);
     }
 }
