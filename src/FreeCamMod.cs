@@ -867,15 +867,15 @@ namespace GBFreeCam
 
             try
             {
-                Scene active = SceneManager.GetActiveScene();
-                if (!active.IsValid() || !active.isLoaded)
+                Scene scene = SceneManager.GetActiveScene();
+                if (!scene.IsValid() || !scene.isLoaded)
                 {
                     // These early returns keep inMultiplayer and multiplayerKnown as they were, so
                     // a scene that is still loading does not count as single player.
                     return;
                 }
 
-                Il2CppArrayBase<GameObject> roots = active.GetRootGameObjects();
+                Il2CppArrayBase<GameObject> roots = scene.GetRootGameObjects();
                 if (roots == null)
                 {
                     return;
