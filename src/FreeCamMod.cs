@@ -635,7 +635,7 @@ namespace GBFreeCam
 
             // Inactive canvases are included in the search but skipped below, so every hidden
             // canvas was active and its saved state is always true.
-            Il2CppArrayBase<Canvas> canvases = UnityEngine.Object.FindObjectsOfType<UnityEngine.Canvas>(true);
+            Il2CppArrayBase<Canvas> canvases = UnityEngine.Object.FindObjectsOfType<Canvas>(true);
             if (canvases == null)
             {
                 MelonLogger.Warning("[FreecamMod] no HUD found to hide.");
